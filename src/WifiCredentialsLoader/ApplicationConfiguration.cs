@@ -9,7 +9,9 @@ namespace WifiCredentialsLoader
             // These must run before any window is created, so Main calls this first.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }

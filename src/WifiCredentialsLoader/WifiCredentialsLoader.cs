@@ -126,7 +126,7 @@ namespace WifiCredentialsLoader
         {
             switch (state)
             {
-                case CredentialsLoaderFSM.StateId.WAITING_FOR_CONNECTION:
+                case CredentialsLoaderFSM.StateId.ROOT:
                 case CredentialsLoaderFSM.StateId.DISCONNECTED:
                     return "Awaiting connection...";
                 case CredentialsLoaderFSM.StateId.BOARD_IN_PPP_MODE:
