@@ -175,6 +175,7 @@ namespace WifiCredentialsLoader
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
+            Font = new Font("Segoe UI", 9F);
             ClientSize = new Size(523, 244);
             Controls.Add(labelStateInfo);
             Controls.Add(labelState);
