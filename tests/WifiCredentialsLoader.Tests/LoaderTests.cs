@@ -46,10 +46,11 @@ namespace WifiCredentialsLoader.Tests
             {
                 if (port.BytesToRead > 0)
                     received.Append(port.ReadExisting());
-                var end = received.ToString().IndexOf("\r\n", StringComparison.Ordinal);
+                var text = received.ToString();
+                var end = text.IndexOf("\r\n", StringComparison.Ordinal);
                 if (end < 0)
                     return false;
-                line = received.ToString(0, end);
+                line = text.Substring(0, end);
                 received.Remove(0, end + 2);
                 return true;
             }, timeoutMs);
