@@ -33,14 +33,16 @@ namespace TestWinFormUI {
             }
 
             _readingTaskCTS = new CancellationTokenSource();
+            var readingTaskCTS = _readingTaskCTS;
+            var serialPort = _serialPort;
 
             // Start reading serial port data in a background task
-            await Task.Run(async () => {
+            _ = Task.Run(async () => {
                 // Polls every 10 ms instead of using DataReceived. Cancellation is checked only
                 // between chunks, so a ReadAsync that is waiting is not interrupted by it.
-                while (!_readingTaskCTS.Token.IsCancellationRequested) {
+                while (!readingTaskCTS.Token.IsCancellationRequested) {
                     try {
-                        var bytesToRead = _serialPort.BytesToRead;
+                        var bytesToRead = serialPort.BytesToRead;
                         if (bytesToRead == 0) {
                             //no data yet
                             await Task.Delay(10);
@@ -56,13 +58,16 @@ namespace TestWinFormUI {
                         while (bytesReceived < bytesToRead) {
                             //stream is not guaranteed to put all bytes into buffer
                             bytesReceived +=
-                                await _serialPort.BaseStream.ReadAsync(readBuffer, bytesReceived,
+                                await serialPort.BaseStream.ReadAsync(readBuffer, bytesReceived,
                                     bytesToRead - bytesReceived);
                         }
 
                         _dataReceived?.Invoke(readBuffer);
                     }
                     catch (Exception ex) {
+                        if (readingTaskCTS.IsCancellationRequested) {
+                            break;
+                        }
                         _connectionStatusChanged?.Invoke(SerialPortStatus.Error, $"Connection Failed: {ex.Message}");
                         // A read failure reports Error and then Disconnected before the loop ends.
                         await DisconnectAsync();

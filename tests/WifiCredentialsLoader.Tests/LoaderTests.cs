@@ -239,6 +239,18 @@ namespace WifiCredentialsLoader.Tests
         });
 
         [Fact]
+        public void ConnectReturnsTrueWhileTheConnectionRuns()
+        {
+            using (var board = new Board())
+            {
+                var manager = new SerialPortManager(_ => { }, (_, _) => { });
+                var connect = manager.ConnectAsync(board.AppPath);
+                Assert.True(connect.Wait(2000) && connect.Result);
+                manager.Disconnect();
+            }
+        }
+
+        [Fact]
         public async Task FailedConnectionReportsErrorThenDisconnected()
         {
             var statuses = new System.Collections.Generic.List<(SerialPortStatus, string?)>();
