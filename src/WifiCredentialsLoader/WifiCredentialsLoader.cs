@@ -148,24 +148,26 @@ namespace WifiCredentialsLoader
             fsmMutex.ReleaseMutex();
             _actionUpdateStatus.Invoke(GetUserFriendlyStateInfo(stateTemp));
             // The checks run in order PPP, reply, poll. Several can dispatch in one tick.
+            fsmMutex.WaitOne();
             if (stopwatchPpp.ElapsedMilliseconds >= TIMEOUT_PPP_INACTIVE_MS)
             {
-                stopwatchPpp.Stop();
+                stopwatchPpp.Reset();
                 LogWithTime("PPP inactive");
                 DispatchEvent(CredentialsLoaderFSM.EventId.PPP_TRAFFIC_TIMEOUT, "");
             }
             if (stopwatchReply.ElapsedMilliseconds >= TIMEOUT_REPLY_MS)
             {
-                stopwatchReply.Stop();
+                stopwatchReply.Reset();
                 LogWithTime("Reply timeout.");
                 DispatchEvent(CredentialsLoaderFSM.EventId.RESPONSE_TIMEOUT, "");
             }
             if (stopwatchPollDelay.ElapsedMilliseconds >= TIMEOUT_POLL_DELAY_MS)
             {
-                stopwatchPollDelay.Stop();
+                stopwatchPollDelay.Reset();
                 LogWithTime("Poll delay done...");
                 DispatchEvent(CredentialsLoaderFSM.EventId.POLL_DELAY, "");
             }
+            fsmMutex.ReleaseMutex();
         }
 
         public void ResetPppPacketTimeout()

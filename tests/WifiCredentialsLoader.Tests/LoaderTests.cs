@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -217,6 +218,9 @@ namespace WifiCredentialsLoader.Tests
         [Fact]
         public void PppTrafficHoldsThePromptUntilTenSecondsAfterTheLast() => WithBoard((form, board) =>
         {
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
             Assert.Equal(Prompt, board.Line());
             for (var i = 0; i < 8; i++)
             {
@@ -227,6 +231,9 @@ namespace WifiCredentialsLoader.Tests
             var stopwatch = Stopwatch.StartNew();
             Assert.Equal(Prompt, board.Line(12000));
             Assert.InRange(stopwatch.ElapsedMilliseconds, 9000, 10500);
+            Trace.Listeners.Remove(listener);
+            // The prompt's reply deadline passed in PPP mode: its timeout is dispatched once, not on every tick.
+            Assert.Single(Regex.Matches(log.ToString(), "Reply timeout"));
         });
 
         [Fact]
