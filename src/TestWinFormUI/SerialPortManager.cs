@@ -69,7 +69,7 @@ namespace TestWinFormUI {
                             break;
                         }
                         _connectionStatusChanged?.Invoke(SerialPortStatus.Error, $"Connection Failed: {ex.Message}");
-                        // A read failure reports Error and then Disconnected before the loop ends.
+                        // A read failure before a disconnect reports Error and then Disconnected before the loop ends.
                         await DisconnectAsync();
                         break;
                     }
