@@ -72,7 +72,7 @@ namespace WifiCredentialsLoader
             labelComPort.Size = new Size(60, 15);
             labelComPort.TabIndex = 1;
             labelComPort.Text = "COM Port";
-            labelComPort.Click += label1_Click;
+            labelComPort.Click += labelComPort_Click;
             // 
             // textBoxSsid
             // 
@@ -89,7 +89,7 @@ namespace WifiCredentialsLoader
             labelSsid.Size = new Size(30, 15);
             labelSsid.TabIndex = 3;
             labelSsid.Text = "SSID";
-            labelSsid.Click += label2_Click;
+            labelSsid.Click += labelSsid_Click;
             // 
             // textBoxPassword
             // 
@@ -169,7 +169,7 @@ namespace WifiCredentialsLoader
             // timerTick
             // 
             timerTick.Interval = 1;
-            timerTick.Tick += timer1_Tick;
+            timerTick.Tick += timerTick_Tick;
             // 
             // MainForm
             // 

@@ -76,12 +76,12 @@ public partial class MainForm : Form
         }
     }
 
-    private void label1_Click(object sender, EventArgs e)
+    private void labelComPort_Click(object sender, EventArgs e)
     {
 
     }
 
-    private void label2_Click(object sender, EventArgs e)
+    private void labelSsid_Click(object sender, EventArgs e)
     {
 
     }
@@ -159,7 +159,7 @@ public partial class MainForm : Form
     /// The designer sets the interval to 1 ms, but the real rate is limited by the Windows timer
     /// resolution.
     /// </summary>
-    private void timer1_Tick(object sender, EventArgs e)
+    private void timerTick_Tick(object sender, EventArgs e)
     {
         _wifiCredentialsLoader.Tick();
         // Re-draw the state info... so it keeps up with the state...
